@@ -24,11 +24,10 @@ internal static class LocalFiles
              !string.IsNullOrEmpty(current);
              current = Path.GetDirectoryName(current))
         {
-            var entry = new FileInfo(current);
             // A missing path reads as attributes -1, which must not count as a link; a dangling
-            // link still has a link target.
-            if ((entry.Exists || Directory.Exists(current) || entry.LinkTarget != null) &&
-                (entry.Attributes & FileAttributes.ReparsePoint) != 0)
+            // link has attributes of its own.
+            var attributes = new FileInfo(current).Attributes;
+            if ((int)attributes != -1 && (attributes & FileAttributes.ReparsePoint) != 0)
             {
                 throw new InvalidDataException("LOCAL_FILE_LINK");
             }
