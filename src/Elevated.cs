@@ -87,8 +87,8 @@ internal static class MachineSetup
             // service.
             if (DesktopServiceInstallation.Installed(layout.Plan))
                 throw new InvalidOperationException("SERVICE_ALREADY_INSTALLED");
-            // Binaries are installed and their ACLs tightened only when the root is absent. An
-            // existing root is reused as it is.
+            // Binaries are installed only when the root is absent. An existing root is reused, but
+            // like a new one it is validated and its ACLs tightened before the service runs from it.
             if (!Directory.Exists(layout.Root))
             {
                 var install = trust.TestBuild
@@ -98,8 +98,9 @@ internal static class MachineSetup
                     : new InstallationConfig(
                         layout.IdentityPath, null, null, 500, null, false, true);
                 Program.InstallEmbedded(layout.Root, install, trust, false);
-                MachineServiceSecurity.ProtectTree(layout.Root);
             }
+            layout.ValidateRoot(layout.Root);
+            MachineServiceSecurity.ProtectTree(layout.Root);
             if (have)
                 MachineServiceSecurity.RequirePrivateFile(layout.IdentityPath);
             else
@@ -513,11 +514,11 @@ internal static class PreservedInstallation
             }
             catch
             {
-                // Rollback only runs while the original path is still free. If install() already
-                // created a new root, the preserved copy is left in place and its path is lost
-                // along with the exception.
-                if (!Directory.Exists(root))
-                    Directory.Move(preserved, root);
+                // A root that install() had begun is removed first, so the preserved copy always
+                // moves back.
+                if (Directory.Exists(root))
+                    Directory.Delete(root, true);
+                Directory.Move(preserved, root);
                 throw;
             }
             return preserved;
