@@ -80,8 +80,8 @@ internal static class MachineSetup
                 DateTimeOffset.UtcNow.AddMinutes(10));
             // An existing identity skips enrollment, so the invitation is validated only for a
             // first registration.
-            bool have = File.Exists(layout.IdentityPath);
-            if (!have && !enrollment.Valid(DateTimeOffset.UtcNow))
+            bool registered = File.Exists(layout.IdentityPath);
+            if (!registered && !enrollment.Valid(DateTimeOffset.UtcNow))
                 throw new InvalidDataException("MACHINE_ENROLLMENT");
             // Refusing an existing service means a second run never overwrites a running machine
             // service.
@@ -101,7 +101,7 @@ internal static class MachineSetup
             }
             layout.ValidateRoot(layout.Root);
             MachineServiceSecurity.ProtectTree(layout.Root);
-            if (have)
+            if (registered)
                 MachineServiceSecurity.RequirePrivateFile(layout.IdentityPath);
             else
                 MachineEnrollment.Stage(layout, enrollment);
@@ -115,12 +115,12 @@ internal static class MachineSetup
         });
         var member = Field(panel, "OrganizationMemberId оператора для отдельного разрешения");
         var minutes = Field(panel, "Срок локального разрешения, минут (1–1440)", "60");
-        var before = new System.Windows.Controls.CheckBox
+        var beforeLogin = new System.Windows.Controls.CheckBox
         {
             Content = "Я явно разрешаю доступ к экрану входа до login",
             Margin = new System.Windows.Thickness(0, 8, 0, 8)
         };
-        panel.Children.Add(before);
+        panel.Children.Add(beforeLogin);
         Action(panel, "Разрешить ограниченный доступ без пользователя…", status, delegate
         {
             // The root and the identity file are rechecked before the identity file is parsed, so
@@ -142,10 +142,9 @@ internal static class MachineSetup
                 var organization = registration.RootElement.GetProperty("OrganizationId").GetGuid();
                 var device = registration.RootElement.GetProperty("DeviceId").GetGuid();
                 var now = DateTimeOffset.UtcNow;
-                var configured = now.AddMinutes(value);
                 var policy = new ServiceAccessPolicy(
-                    1, organization, device, now, configured,
-                    true, before.IsChecked == true, [memberId]);
+                    1, organization, device, now, now.AddMinutes(value),
+                    true, beforeLogin.IsChecked == true, [memberId]);
                 if (!policy.IsValid(now))
                     throw new InvalidDataException("MACHINE_NOT_REGISTERED");
                 if (WpfMessageBox.Show(
